@@ -52,6 +52,12 @@ namespace Wispbone
         private readonly PickableItem _pickup;
         private string _item;
 
+        public PickupTarget(ZNetView view, PickableItem pickup, string name)
+            : base(view, view.transform, name)
+        {
+            _pickup = pickup;
+        }
+
         private string Item
         {
             get
@@ -85,6 +91,12 @@ namespace Wispbone
     {
         private readonly Pickable _pickable;
 
+        public PickableTarget(ZNetView view, Pickable pickable, string name)
+            : base(view, view.transform, name)
+        {
+            _pickable = pickable;
+        }
+
         public override bool IsWanted
         {
             get { return _pickable.CanBePicked(); }
@@ -104,6 +116,13 @@ namespace Wispbone
 
         private readonly Container _container;
         private readonly bool _anyItem;
+
+        public ChestTarget(ZNetView view, Container container, string name, bool anyItem)
+            : base(view, view.transform, name)
+        {
+            _container = container;
+            _anyItem = anyItem;
+        }
 
         // Recalled against the container's revision, which moves on any change to its
         // inventory, so the wisps asking every second read the inventory once per change.
