@@ -21,7 +21,8 @@ public class LoaderTests
         Assert.Equal(10f, Plugin.Range.Value);
         Assert.False(Plugin.Ping.Value);
         Assert.True(Plugin.Enabled.Value);
-        Assert.Equal(new[] { "LocationProxy.SpawnLocation", "ZNetView.Awake", "ZoneSystem.Start" }, OwnPatches());
+        Assert.Equal(new[] { "LocationProxy.SpawnLocation", "SE_Demister.UpdateStatusEffect",
+            "ZNetView.Awake", "ZoneSystem.Start" }, OwnPatches());
     }
 
     [Fact]
