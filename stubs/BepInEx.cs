@@ -19,20 +19,18 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName)
+        {
+        }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -54,13 +52,13 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{_sourceName}] {data}");
 
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{_sourceName}] {data}");
     }
 }
 
@@ -159,16 +157,16 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T _minValue;
+        private readonly T _maxValue;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            _minValue = minValue;
+            _maxValue = maxValue;
         }
 
-        public T MinValue { get; }
-        public T MaxValue { get; }
-
         public override object Clamp(object value) =>
-            MaxValue.CompareTo(value) < 0 ? MaxValue : MinValue.CompareTo(value) > 0 ? MinValue : value;
+            _maxValue.CompareTo(value) < 0 ? _maxValue : _minValue.CompareTo(value) > 0 ? _minValue : value;
     }
 }

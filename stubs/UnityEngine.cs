@@ -261,14 +261,10 @@ namespace UnityEngine
         public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
+    /// <summary>Rotations are carried along, never applied.</summary>
     public struct Quaternion
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
-
-        public static Quaternion identity => new Quaternion { w = 1f };
+        public static Quaternion identity => default;
     }
 
     public static class Mathf

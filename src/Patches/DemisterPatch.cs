@@ -22,8 +22,7 @@ namespace Wispbone.Patches
         private static void Postfix(SE_Demister __instance, float dt)
         {
             Player player = Player.m_localPlayer;
-            if (!Plugin.Enabled.Value || __instance.m_ballInstance == null || player == null
-                || __instance.m_character != player)
+            if (!Plugin.Enabled.Value || __instance.m_ballInstance == null || __instance.m_character != player)
             {
                 return;
             }
