@@ -51,7 +51,7 @@ namespace Wispbone
             // Reset here so the counters after each search tell how many chests that search
             // re-read.
             ChestTarget.Reads = 0;
-            int dungeonsLooked = 0;
+            int chestsReread = 0;
             long start = Timings.Start();
             try
             {
@@ -64,7 +64,7 @@ namespace Wispbone
                 }
                 // Taken before the location search, whose own chest reads go to DungeonCheck
                 // instead.
-                dungeonsLooked = ChestTarget.Reads;
+                chestsReread = ChestTarget.Reads;
                 if (!inside)
                 {
                     FindNearestLocation(from, range, ref best, ref bestDistance);
@@ -73,7 +73,7 @@ namespace Wispbone
             }
             finally
             {
-                Timings.Stop(Timings.Scan, start, items: targetCount, count: dungeonsLooked);
+                Timings.Stop(Timings.Scan, start, items: targetCount, count: chestsReread);
             }
         }
 
@@ -116,8 +116,8 @@ namespace Wispbone
             int points = 0;
             try
             {
-                // Sites.FindNearest returns how many points it looked at; they are reported as
-                // "dungeons looked inside".
+                // Sites.FindNearest returns how many dungeons it had to look inside; they are
+                // reported as "dungeons looked inside".
                 points = Sites.FindNearest(from, range, ref best, ref bestDistance);
             }
             finally

@@ -298,23 +298,23 @@ namespace Wispbone
             float seconds = now - _windowStart;
             // The frame rate measured, against the same frames with the mod's time left out.
             double totalFrameTime = seconds * 1000.0 / frames;
-            double withoutFps = frames / seconds;
+            double withFps = frames / seconds;
             double modFrameTime = _modMs / frames;
             // Example: 33.3 s over 1000 frames is 33.3 ms per frame and 30 fps; with the mod at
             // 0.3 ms per frame, the rest takes 33.0 ms, about 30.3 fps, which is about 0.3 fps
             // lost.
-            double withFps = 1000.0 / (totalFrameTime - modFrameTime);
+            double withoutFps = 1000.0 / (totalFrameTime - modFrameTime);
             double allParts = 0;
             foreach (var stat in All)
             {
                 allParts += stat.TotalMs;
             }
             var text = new StringBuilder();
-            text.Append($"Timings, last {seconds:0}s: {withoutFps:0.0} fps "
+            text.Append($"Timings, last {seconds:0}s: {withFps:0.0} fps "
                 + $"({totalFrameTime:0.00} ms/frame). ");
             text.Append($"Mod used {modFrameTime:0.0000} ms/frame = "
                 + $"{100.0 * modFrameTime / totalFrameTime:0.000}% of frame time, costing "
-                + $"~{withFps - withoutFps:0.00} fps. ");
+                + $"~{withoutFps - withFps:0.00} fps. ");
             text.Append($"Its worst frame: {_worstFrameMs:0.000} ms, mostly {_worstFramePart}.");
             foreach (var stat in All)
             {
