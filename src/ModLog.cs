@@ -7,7 +7,7 @@ internal static class ModLog
 {
     public static void Info(string message)
     {
-        var t = Timings.Start();
+        var start = Timings.Start();
         try
         {
             Plugin.Log.LogInfo(message);
@@ -16,20 +16,20 @@ internal static class ModLog
         {
             // In finally so a write that throws is still timed, with the message length recorded
             // as the amount of work.
-            Timings.Stop(Timings.LogWrite, t, message.Length, 0, 0);
+            Timings.Stop(Timings.LogWrite, start, message.Length, 0, 0);
         }
     }
 
     public static void Warning(string message)
     {
-        var t = Timings.Start();
+        var start = Timings.Start();
         try
         {
             Plugin.Log.LogWarning(message);
         }
         finally
         {
-            Timings.Stop(Timings.LogWrite, t, message.Length, 0, 0);
+            Timings.Stop(Timings.LogWrite, start, message.Length, 0, 0);
         }
     }
 }

@@ -120,7 +120,7 @@ internal static class PrefabIndex
 
         if (ZNetScene.instance == null) return;
 
-        var t = Timings.Start();
+        var start = Timings.Start();
 
         // Null prefabs are skipped. The list is made before the try, so the count is there for the
         // timing.
@@ -144,7 +144,7 @@ internal static class PrefabIndex
         }
         finally
         {
-            Timings.Stop(Timings.Index, t, prefabs.Count, 0, 0);
+            Timings.Stop(Timings.Index, start, prefabs.Count, 0, 0);
         }
     }
 

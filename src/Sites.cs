@@ -379,7 +379,7 @@ namespace Wispbone
             Vector3 at = site.Marker.transform.position;
             // The distance is measured from the marker to the portal. A portal 40 m down the
             // entrance path reads "portal found 40 m from its center".
-            string having = site.Portal != null
+            string portal = site.Portal != null
                 ? string.Format("portal found {0:0} m from its center", Vector3.Distance(at, site.Portal.position))
                 : "no portal found";
             // Freed ZDO wrappers linger in a list until something looks at it, which for one
@@ -392,25 +392,25 @@ namespace Wispbone
                 .OrderBy(g => g.Key)
                 .Select(g => g.Count() > 1 ? string.Format("{0} x{1}", g.Key, g.Count()) : g.Key)
                 .ToArray();
-            string trackedInside;
+            string status;
             if (SourceTable.IsLocationTarget(site.LocationHash, site.Portal != null))
             {
-                trackedInside = "a target (tracked by ID, or FindDungeons)";
+                status = "a target (tracked by ID, or FindDungeons)";
             }
             else if (site.Portal != null && wanted.Length > 0
                 && !SourceTable.IsIgnoredLocation(site.LocationHash))
             {
-                trackedInside = "a target (tracked items inside)";
+                status = "a target (tracked items inside)";
             }
             else
             {
-                trackedInside = "not a target";
+                status = "not a target";
             }
             string list = wanted.Length > 0 ? string.Join(", ", wanted) : "nothing";
             // Set once the site has been reported before, since ReportedCount stays -1 until then.
             string grew = site.ReportedCount >= 0 ? " More has loaded since the last report." : "";
             return string.Format("Dungeon {0} at ({1:0}, {2:0}): {3}; {4}.{5} ",
-                    LocationName(site), at.x, at.z, having, trackedInside, grew)
+                    LocationName(site), at.x, at.z, portal, status, grew)
                 + "Tracked inside: " + list + ". Loaded inside: " + DescribeInside(site) + ".";
         }
 

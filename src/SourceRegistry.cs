@@ -136,8 +136,8 @@ namespace Wispbone
                 return null;
             }
 
-            Container container2 = view.GetComponent<Container>();
-            return container2 == null ? null : new ChestTarget(view, container2, interior.Name, false);
+            Container chest = view.GetComponent<Container>();
+            return chest == null ? null : new ChestTarget(view, chest, interior.Name, false);
         }
     }
 }

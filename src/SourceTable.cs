@@ -261,8 +261,8 @@ namespace Wispbone
                     .Where(item => entry.IsMatch(item, NameMatcher.Family(item)))
                     .OrderBy(item => item, System.StringComparer.OrdinalIgnoreCase).ToList();
                 var objects = Matches(entry, trackedObjects, ignored);
-                var found = Matches(entry, PrefabIndex.Locations.Values, ignored);
-                if (items.Count == 0 && objects.Count == 0 && found.Count == 0)
+                var locations = Matches(entry, PrefabIndex.Locations.Values, ignored);
+                if (items.Count == 0 && objects.Count == 0 && locations.Count == 0)
                 {
                     ModLog.Warning($"No item, object or location called '{entry.Text}'. Check the "
                         + "ID in Tracked.");
@@ -271,9 +271,9 @@ namespace Wispbone
                 {
                     ModLog.Info($"Objects matching '{entry.Text}': " + string.Join(", ", objects));
                 }
-                if (found.Count > 0)
+                if (locations.Count > 0)
                 {
-                    ModLog.Info($"Locations matching '{entry.Text}': " + string.Join(", ", found));
+                    ModLog.Info($"Locations matching '{entry.Text}': " + string.Join(", ", locations));
                 }
                 foreach (var item in items)
                 {

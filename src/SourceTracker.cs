@@ -113,17 +113,17 @@ namespace Wispbone
         {
             int readsBefore = ChestTarget.Reads;
             long start = Timings.Start();
-            int points = 0;
+            int dungeons = 0;
             try
             {
                 // Sites.FindNearest returns how many dungeons it had to look inside; they are
                 // reported as "dungeons looked inside".
-                points = Sites.FindNearest(from, range, ref best, ref bestDistance);
+                dungeons = Sites.FindNearest(from, range, ref best, ref bestDistance);
             }
             finally
             {
                 Timings.Stop(Timings.DungeonCheck, start,
-                    count: points, count2: ChestTarget.Reads - readsBefore);
+                    count: dungeons, count2: ChestTarget.Reads - readsBefore);
             }
         }
     }

@@ -32,20 +32,20 @@ namespace Wispbone
             }
             // 0 at the player, 1 at the edge of range or beyond; it picks both the interval and
             // which effect list plays.
-            var hot = Mathf.Clamp01(distance / Plugin.Range.Value);
+            var rangeFraction = Mathf.Clamp01(distance / Plugin.Range.Value);
             _timer += dt;
             // Example: with intervals of 1 s and 5 s, a source at half range pings about every 3
             // s.
-            if (_timer < Mathf.Lerp(_closeInterval, _distantInterval, hot))
+            if (_timer < Mathf.Lerp(_closeInterval, _distantInterval, rangeFraction))
             {
                 return;
             }
             _timer = 0f;
-            var frame = hot < 0.2f ? _near : hot < 0.6f ? _medium : _far;
+            var effects = rangeFraction < 0.2f ? _near : rangeFraction < 0.6f ? _medium : _far;
             long start = Timings.Start();
             try
             {
-                frame.Create(player.transform.position, player.transform.rotation,
+                effects.Create(player.transform.position, player.transform.rotation,
                     player.transform, 1f, -1, default(ZDOID));
             }
             finally
