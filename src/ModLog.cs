@@ -16,7 +16,7 @@ internal static class ModLog
         {
             // In finally so a write that throws is still timed, with the message length recorded
             // as the amount of work.
-            Timings.Stop(Timings.LogWrite, start, message.Length, 0, 0);
+            Timings.Stop(Timings.LogWrite, start, message.Length);
         }
     }
 
@@ -29,7 +29,7 @@ internal static class ModLog
         }
         finally
         {
-            Timings.Stop(Timings.LogWrite, start, message.Length, 0, 0);
+            Timings.Stop(Timings.LogWrite, start, message.Length);
         }
     }
 }

@@ -144,7 +144,7 @@ internal static class PrefabIndex
         }
         finally
         {
-            Timings.Stop(Timings.Index, start, prefabs.Count, 0, 0);
+            Timings.Stop(Timings.Index, start, prefabs.Count);
         }
     }
 

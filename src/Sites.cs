@@ -284,7 +284,7 @@ namespace Wispbone
             finally
             {
                 // In finally, so the timing is recorded even when building a report throws.
-                Timings.Stop(Timings.Report, started, 0L, reports);
+                Timings.Stop(Timings.Report, started, count: reports);
             }
         }
 

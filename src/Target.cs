@@ -47,7 +47,7 @@ namespace Wispbone
     /// <summary>
     /// An item on the ground, wanted when it is one they listed.
     /// </summary>
-    internal sealed partial class PickupTarget : Target
+    internal sealed class PickupTarget : Target
     {
         private readonly PickableItem _pickup;
         private string _item;
@@ -87,7 +87,7 @@ namespace Wispbone
     /// <summary>
     /// A gatherable, wanted while it can be picked right now.
     /// </summary>
-    internal sealed partial class PickableTarget : Target
+    internal sealed class PickableTarget : Target
     {
         private readonly Pickable _pickable;
 
@@ -107,7 +107,7 @@ namespace Wispbone
     /// A chest, wanted while it holds one of the tracked items, which is checked against the
     /// inventory as it is now and recalled until that changes.
     /// </summary>
-    internal sealed partial class ChestTarget : Target
+    internal sealed class ChestTarget : Target
     {
         /// <summary>
         /// Counts actual inventory reads, the work the revision cache saves.
