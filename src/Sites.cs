@@ -6,10 +6,10 @@ using UnityEngine;
 namespace Wispbone
 {
     /// <summary>
-    /// A claimed zone revealed one dungeon, indexed by the zone itself. So every question
-    /// "is this dungeon one of the targets?" asks is a dictionary lookup instead of a trip
-    /// around the instances: the wisps ask it for every target, and the report asks it every
-    /// second for every dungeon, which is the same hundred sites over and over.
+    /// The locations spawned so far, one per zone, with what has loaded inside each dungeon. So
+    /// every question "is this dungeon one of the targets?" asks is a dictionary lookup instead
+    /// of a trip around the instances: the wisp asks it at every scan, and the report asks it
+    /// every second for every dungeon, which is the same hundred sites over and over.
     /// </summary>
     internal static class Sites
     {
@@ -69,9 +69,8 @@ namespace Wispbone
         }
 
         /// <summary>
-        /// Called when a claim reveals a location marker. That is exactly one dungeon, since
-        /// the marker sits at its entrance. The arrival wisps look only here, so each location
-        /// is classified once, here.
+        /// Called when a location spawns with its marker, one location per zone. The wisp's
+        /// search looks only here, so each location is classified once, here.
         /// </summary>
         public static void OnLocationSpawned(LocationProxy proxy, out bool hasInterior, out bool portalFound)
         {
@@ -100,8 +99,8 @@ namespace Wispbone
             // Only dungeons have a portal to lead them to; a location without an interior is
             // approached at its center on foot.
             site.Portal = site.HasInterior ? FindPortal(instance) : null;
-            // The lure and its particles belong on the portal, not the hilltop marker. The
-            // marker is still the fallback, for the center of a dungeonless location.
+            // The wisp is led to the portal, not the location's marker. The marker is still
+            // the fallback, for the center of a dungeonless location.
             site.PortalTarget = new Target(
                 marker, site.Portal != null ? site.Portal : marker.transform, LocationName(site));
             // Restarts the report's quiet time from this revealing.
@@ -140,9 +139,8 @@ namespace Wispbone
         }
 
         /// <summary>
-        /// A tracked object that is already inside a dungeon when it loads. The classifier ran,
-        /// and the wisps have their lure, but it is added to the list straight away rather than
-        /// waiting for the next reseed.
+        /// A tracked object inside a dungeon, filed with that dungeon's site as soon as it loads
+        /// rather than waiting for the next reseed.
         /// </summary>
         public static void AddInsideTarget(Vector3 position, Target target)
         {
@@ -369,8 +367,8 @@ namespace Wispbone
 
         /// <summary>
         /// One line on what is inside a dungeon once it has loaded, so listing the sources the
-        /// targets come from answers itself: a wisp sitting at a dungeon with none of them
-        /// inside says what it is holding out for. Reported once five seconds have passed
+        /// targets come from answers itself: why the wisp is, or isn't, drawn to a dungeon.
+        /// Reported once five seconds have passed
         /// without the dungeon gaining an instance, so it lands with the count instead of
         /// seconds behind it.
         /// </summary>
@@ -382,8 +380,8 @@ namespace Wispbone
             string portal = site.Portal != null
                 ? string.Format("portal found {0:0} m from its center", Vector3.Distance(at, site.Portal.position))
                 : "no portal found";
-            // Freed ZDO wrappers linger in a list until something looks at it, which for one
-            // nobody revealed twice is the report itself.
+            // Targets whose instance is gone stay in the list until something looks at it, which
+            // for a dungeon the wisp never searched is the report itself.
             site.InsideTargets.RemoveAll(t => !t.IsAlive);
             // Two wanted pickups named "Ruby (Ruby)" become one entry, "Ruby (Ruby) x2".
             string[] wanted = site.InsideTargets.Where(t => t.IsWanted)
@@ -417,7 +415,7 @@ namespace Wispbone
         /// <summary>
         /// The instances that are inside the dungeon right now, worked out from their ZDOs
         /// rather than from the targets the wisps collect, so it reports what the zone is
-        /// doing and not only what the Sources list asks for.
+        /// doing and not only what the Tracked setting asks for.
         /// </summary>
         private static string DescribeInside(Site site)
         {

@@ -4,8 +4,8 @@ using UnityEngine;
 namespace Wispbone
 {
     /// <summary>
-    /// The wisps' targets, derived from the prefab classification: a dungeon entrance is one
-    /// for its portal, and a world pickup that is not inside any dungeon is one for itself.
+    /// The wisp's targets outside dungeons, derived from the prefab classification. A target
+    /// inside a dungeon goes to its site, and a dungeon's portal is a target of Sites.
     /// </summary>
     internal static class SourceRegistry
     {
@@ -47,8 +47,9 @@ namespace Wispbone
         }
 
         /// <summary>
-        /// Everything in the scene as it stands, for a return home: the targets still out there
-        /// in the world, plus the tracked interiors already loaded up inside a site.
+        /// Everything in the scene as it stands, filed again after the source table is rebuilt: the
+        /// targets still out there in the world, plus the tracked interiors already loaded up
+        /// inside a site.
         /// </summary>
         public static void Reseed()
         {
